@@ -101,3 +101,32 @@ public class CustomRobustDownloader : IDownloader
         }
     }
 }
+
+// 3. Main Window
+
+public partial class MainWindow : Window
+{
+    private static readonly string SettingsPath = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "launcher_settings.json");
+    private readonly LauncherSettings settings = File.Exists(SettingsPath) ? JsonSerializer.Deserialize<LauncherSettings>(File.ReadAllText(SettingsPath))! : new LauncherSettings();
+
+    public MainWindow()
+    {
+        InitializeComponent();
+        UsernameBox.Text = settings.Username;
+        foreach (var v in new CMLauncher(new MinecraftPath(settings.MinecraftPath)).GetAllVersions()) ProfileBox.Items.Add(new ProfileItem { DisplayName = v.Name, VersionId = v.Name });
+        foreach (var m in settings.Modpacks) ProfileBox.Items.Add(new ProfileItem { DisplayName = m.Name, VersionId = m.VersionId, Modpack = m });
+    }
+
+    private async void Launch_Click(object sender, RoutedEventArgs e)
+    {
+        if (ProfileBox.SelectedItem is not ProfileItem profile) return;
+        settings.Username = UsernameBox.Text;
+        if (settings.UserUUID == "") settings.UserUUID = Guid.NewGuid().ToString();
+        File.WriteAllText(SettingsPath, JsonSerializer.Serialize(settings));
+        var launcher = new CMLauncher(new MinecraftPath(profile.Modpack?.InstancePath ?? settings.MinecraftPath)) { FileDownloader = new CustomRobustDownloader() };
+        launcher.FileChanged += f => StatusText.Text = $"{f.FileKind} {f.ProgressedFileCount}/{f.TotalFileCount}";
+        var process = await launcher.CreateProcessAsync(profile.VersionId, new MLaunchOption { Session = new MSession(settings.Username, "", settings.UserUUID) });
+        process.Start();
+        StatusText.Text = "Started " + profile.DisplayName;
+    }
+}
