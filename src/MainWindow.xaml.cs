@@ -68,7 +68,7 @@ public class CustomRobustDownloader : IDownloader
         var normalFiles = new List<DownloadFile>();
         foreach (var f in files) if (f.Type != MFile.Resource) normalFiles.Add(f);
         
-        await new AsyncParallelDownloader { IgnoreInvalidFiles = true }.DownloadFiles(normalFiles.ToArray(), fileProgress, downloadProgress);
+        await new AsyncParallelDownloader { IgnoreInvalidFiles = IgnoreInvalidFiles }.DownloadFiles(normalFiles.ToArray(), fileProgress, downloadProgress);
         
         var resourceFiles = files.Where(x => x.Type == MFile.Resource).ToArray();
         if (resourceFiles.Length > 0)
