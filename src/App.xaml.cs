@@ -2,8 +2,6 @@ using System.Windows;
 
 namespace MCLauncher;
 
-// 1. Application Entry
-
 public partial class App : Application
 {
     /// <summary>

@@ -23,8 +23,6 @@ using Microsoft.Win32;
 
 namespace MCLauncher;
 
-// 2. Data Models
-
 public class ProfileItem
 {
     public BitmapImage? Icon { get; set; }
@@ -101,8 +99,6 @@ public class CustomRobustDownloader : IDownloader
         }
     }
 }
-
-// 3. Main Window
 
 public partial class MainWindow : Window
 {
